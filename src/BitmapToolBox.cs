@@ -45,8 +45,8 @@ namespace Hutidori
                 return srcBmp;
             }
             //PNAファイルを読み込む
-            string filename2 = Path.GetDirectoryName(filename) + "\\" +
-                               Path.GetFileNameWithoutExtension(filename) + ".pna";
+            string filename2 = Path.Combine(Path.GetDirectoryName(filename),
+                                            Path.GetFileNameWithoutExtension(filename) + ".pna");
             if (File.Exists(filename2))
             {
                 FileStream fs2 = new FileStream(filename2, FileMode.Open,
@@ -106,9 +106,9 @@ namespace Hutidori
         {
             //PNGファイル名を生成
             string filename_png = filename;
-            string filename_pna = Path.GetDirectoryName(filename) + "\\" +
-                                  Path.GetFileNameWithoutExtension(filename) +
-                                  ".pna";
+            string filename_pna = Path.Combine(Path.GetDirectoryName(filename),
+                                               Path.GetFileNameWithoutExtension(filename) +
+                                               ".pna");
             //バックアップファイルを作成
             if (isBackup && File.Exists(filename_png))
             {
@@ -563,12 +563,12 @@ namespace Hutidori
                 {
                     //周囲3x3
                     Color around = Color.FromArgb(0, 0, 0, 0);
-                    // Starts at 1 rather than 0 but is never read; the neighbour average comes
-                    // from the fixed 1/8 weight passed to AddColor below.
+                    // The number of the neighbour blended in next, so that a weight of 1 / count
+                    // keeps around at the plain mean of the neighbours read so far.
                     int count = 1;
                     // Here y2 walks columns around x and x2 walks rows around y, so the pointer
-                    // below is built as x2 * Stride + 4 * y2, and the destination pointers use x *
-                    // Stride + 4 * y.
+                    // below is built as x2 * Stride + 4 * y2, and the destination pointers use y *
+                    // Stride + 4 * x.
                     for (int y2 = x - 1; y2 <= x + 1; y2++)
                     {
                         if (y2 < 0 || y2 >= width)
@@ -577,11 +577,8 @@ namespace Hutidori
                         {
                             if (x2 < 0 || x2 >= height)
                                 continue;
-                            // This skip compares absolute coordinates, not offsets, so which
-                            // neighbours are left out depends on where the pixel sits. At (x=3,
-                            // y=3) it drops (2,2) and (3,3) but keeps the centre of other pixels
-                            // whose column and row differ.
-                            if (Math.Abs(y2) == Math.Abs(x2))
+                            // The centre pixel itself is left out.
+                            if (y2 == x && x2 == y)
                                 continue;
 
                             byte* srcp2 = (byte*)((long)srcp + x2 * srcBmpData.Stride + 4 * y2);
@@ -591,10 +588,10 @@ namespace Hutidori
                             byte srcG = *(srcp2 + 1);
                             byte srcR = *(srcp2 + 2);
                             byte srcA = *(srcp2 + 3);
-                            // Each neighbour is blended in with weight 1/8, so the mix is
-                            // repeatedly pulled toward the latest neighbour. For example, a single
-                            // opaque neighbour gives around.A = 255 * 1/8 = 31.
-                            around = AddColor(around, Color.FromArgb(srcA, srcR, srcG, srcB), 1.0 / 8, 1.0 / 8);
+                            // Each neighbour is blended in with weight 1 / count, so every
+                            // neighbour weighs the same in the mean.
+                            around = AddColor(around, Color.FromArgb(srcA, srcR, srcG, srcB), 1.0 / count, 1.0 / count);
+                            count++;
                         }
                     }
 
@@ -606,7 +603,7 @@ namespace Hutidori
                         // neighbours' colour.
                         Color newColor = AddColor(huti, around, srcColorRatio, srcAlphaRatio);
 
-                        byte* p = (byte*)((long)srcp + x * srcBmpData.Stride + 4 * y);
+                        byte* p = (byte*)((long)srcp + y * srcBmpData.Stride + 4 * x);
                         byte B = *(p);
                         byte G = *(p + 1);
                         byte R = *(p + 2);
@@ -622,7 +619,7 @@ namespace Hutidori
 
                         // Writes go to the clone, so the reads above always see the previous pass
                         // and the outline grows by at most one pixel per call.
-                        byte* p2 = (byte*)((long)dstp + x * dstBmpData.Stride + 4 * y);
+                        byte* p2 = (byte*)((long)dstp + y * dstBmpData.Stride + 4 * x);
                         *(p2 + 0) = mergedColor.B;
                         *(p2 + 1) = mergedColor.G;
                         *(p2 + 2) = mergedColor.R;
@@ -656,12 +653,12 @@ namespace Hutidori
             // This is the "over" formula with dst on top. Alpha is dst.A + (255 - dst.A) * src.A /
             // 255. For example, dst.A = 128 over src.A = 255 gives 255.
             return Color.FromArgb((255 * dst.A + (255 - dst.A) * src.A) / 255,
-                                  (dst.R * dst.A + src.R * src.A * (255 - dst.A)) /
-                                  (dst.A + (255 - dst.A) * src.A),
-                                  (dst.G * dst.A + src.G * src.A * (255 - dst.A)) /
-                                  (dst.A + (255 - dst.A) * src.A),
-                                  (dst.B * dst.A + src.B * src.A * (255 - dst.A)) /
-                                  (dst.A + (255 - dst.A) * src.A));
+                                  (255 * dst.R * dst.A + src.R * src.A * (255 - dst.A)) /
+                                  (255 * dst.A + (255 - dst.A) * src.A),
+                                  (255 * dst.G * dst.A + src.G * src.A * (255 - dst.A)) /
+                                  (255 * dst.A + (255 - dst.A) * src.A),
+                                  (255 * dst.B * dst.A + src.B * src.A * (255 - dst.A)) /
+                                  (255 * dst.A + (255 - dst.A) * src.A));
         }
 
         /// <summary>
@@ -870,12 +867,11 @@ namespace Hutidori
                             {
                                 if (y2 < 0 || y2 >= height)
                                     continue;
-                                if (x2 == y2)
+                                if (x2 == y && y2 == x)
                                     continue;
                                 double val = 9999;
-                                // The step cost of 1 or 1.5 is chosen by comparing absolute
-                                // indices, not offsets from the centre pixel.
-                                if (Math.Abs(x2) == Math.Abs(y2))//xかyか
+                                // A diagonal step costs 1.5, a straight one 1.
+                                if (Math.Abs(x2 - y) == Math.Abs(y2 - x))//xかyか
                                 {
                                     //よこ
                                     val = map[x2, y2] + 1.5;
