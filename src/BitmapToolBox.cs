@@ -33,8 +33,9 @@ namespace Hutidori
             // Passing false for the third argument skips image-data validation. The stream is
             // closed only after To32Bpp has drawn the image into a new bitmap, because an image
             // loaded from a stream may need that stream until then.
-            Bitmap srcBmp = (Bitmap)Image.FromStream(fs, false, true);
-            srcBmp = BitmapToolBox.To32Bpp(srcBmp);
+            Bitmap fileBmp = (Bitmap)Image.FromStream(fs, false, true);
+            Bitmap srcBmp = BitmapToolBox.To32Bpp(fileBmp);
+            fileBmp.Dispose();
             if (fs != null)
             {
                 fs.Close();
@@ -51,14 +52,16 @@ namespace Hutidori
             {
                 FileStream fs2 = new FileStream(filename2, FileMode.Open,
                                                 FileAccess.Read, FileShare.Read);
-                Bitmap bmp2 = (Bitmap)Image.FromStream(fs2, false, true);
-                bmp2 = BitmapToolBox.To32Bpp(bmp2);
+                Bitmap pnaFileBmp = (Bitmap)Image.FromStream(fs2, false, true);
+                Bitmap bmp2 = BitmapToolBox.To32Bpp(pnaFileBmp);
+                pnaFileBmp.Dispose();
                 if (fs2 != null)
                 {
                     fs2.Close();
                 }
                 //αチャンネルを適応させる
                 ApplyPNA(srcBmp, bmp2);
+                bmp2.Dispose();
             }
             else
             {
@@ -120,6 +123,7 @@ namespace Hutidori
             Bitmap bmp24 = BitmapToolBox.Get24Bmp(bmp, backcolor);
             //24bitPNGファイルを保存
             bmp24.Save(filename_png, ImageFormat.Png);
+            bmp24.Dispose();
             //PNAファイル生成
             bool isSimple = new bool();
             // Alpha is carried in a separate grey image, since the 24-bit PNG cannot hold it.
@@ -129,8 +133,15 @@ namespace Hutidori
             {
                 if (isSimple)
                 {
-                    // If every alpha is 0 or 255 and simple mode is on, no .pna is written. Any
-                    // existing .pna is then left as it was.
+                    // If every alpha is 0 or 255 and simple mode is on, no .pna is written, and an
+                    // older .pna is removed (backed up first if asked) so a later load keys the
+                    // top-left colour instead of applying it.
+                    if (isBackup && File.Exists(filename_pna))
+                    {
+                        File.Copy(filename_pna, filename_pna + ".bak", true);
+                    }
+                    File.Delete(filename_pna);
+                    bmp8.Dispose();
                     return;
                 }
             }
@@ -142,6 +153,7 @@ namespace Hutidori
             }
             //8bitPNGファイルを保存
             bmp8.Save(filename_pna, ImageFormat.Png);
+            bmp8.Dispose();
         }
 
         /// <summary>
@@ -193,7 +205,9 @@ namespace Hutidori
                 }
             }
             dstBmp.UnlockBits(srcBmpData);
-            return BitmapToolBox.To24Bpp(dstBmp);
+            Bitmap bmp24 = BitmapToolBox.To24Bpp(dstBmp);
+            dstBmp.Dispose();
+            return bmp24;
         }
 
         /// <summary>
@@ -246,7 +260,9 @@ namespace Hutidori
             srcBmp.UnlockBits(srcBmpData);
             dstBmp.UnlockBits(dstBmpData);
             //24bpp
-            return BitmapToolBox.To24Bpp(dstBmp);
+            Bitmap bmp24 = BitmapToolBox.To24Bpp(dstBmp);
+            dstBmp.Dispose();
+            return bmp24;
         }
 
         //画像の左上のピクセルから、その画像に必要なα値を設定する
@@ -332,6 +348,7 @@ namespace Hutidori
             }
             //BitmapData解放
             srcBmp.UnlockBits(srcBmpData);
+            pnaBmp.UnlockBits(pnaBmpData);
         }
 
         //32bppに変換
@@ -346,8 +363,10 @@ namespace Hutidori
                                        PixelFormat.Format32bppArgb);
             Graphics g = Graphics.FromImage(newBmp);
             //背景（透過色で塗りつぶす）
-            g.FillRectangle(new SolidBrush(Color.FromArgb(0, 0, 0, 0)),
+            SolidBrush brush = new SolidBrush(Color.FromArgb(0, 0, 0, 0));
+            g.FillRectangle(brush,
                             0, 0, newBmp.Width, newBmp.Height);
+            brush.Dispose();
             //描画
             g.DrawImage(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height),
                              new Rectangle(0, 0, bmp.Width, bmp.Height),
@@ -368,8 +387,10 @@ namespace Hutidori
                                        PixelFormat.Format24bppRgb);
             Graphics g = Graphics.FromImage(newBmp);
             //背景（透過色で塗りつぶす）
-            g.FillRectangle(new SolidBrush(Color.FromArgb(0, 0, 0, 0)),
+            SolidBrush brush = new SolidBrush(Color.FromArgb(0, 0, 0, 0));
+            g.FillRectangle(brush,
                             0, 0, newBmp.Width, newBmp.Height);
+            brush.Dispose();
             //描画
             g.DrawImage(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height),
                              new Rectangle(0, 0, bmp.Width, bmp.Height),
@@ -508,6 +529,7 @@ namespace Hutidori
                     _setMask(srcBmp, maskBmp);
                 }
             }
+            maskBmp.Dispose();
             return srcBmp;
         }
 

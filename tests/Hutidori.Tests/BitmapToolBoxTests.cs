@@ -101,9 +101,10 @@ namespace Hutidori.Tests
             Assert.True(File.Exists(png + ".bak"));
             Assert.True(File.Exists(Path.Combine(sub, "a.pna.bak")));
 
-            // 0と255のαだけなら、簡易化フラグでPNAは書かれない
-            BitmapToolBox.SaveBitmap24(Path.Combine(sub, "b.png"), Draw(2, 1, new Rectangle(0, 0, 1, 1), Color.Red, Clear), true, Color.Yellow, false);
-            Assert.False(File.Exists(Path.Combine(sub, "b.pna")));
+            // 0と255のαだけなら、簡易化フラグでPNAは書かれず、古いPNAも残らない
+            BitmapToolBox.SaveBitmap24(png, Draw(3, 1, new Rectangle(1, 0, 2, 1), Color.Red, Clear), true, Color.Yellow, false);
+            Assert.False(File.Exists(Path.Combine(sub, "a.pna")));
+            Assert.Equal(255, BitmapToolBox.LoadBitmap(png, false).GetPixel(1, 0).A);
         }
 
         [Fact]
