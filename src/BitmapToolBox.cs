@@ -128,28 +128,24 @@ namespace Hutidori
             bool isSimple = new bool();
             // Alpha is carried in a separate grey image, since the 24-bit PNG cannot hold it.
             Bitmap bmp8 = BitmapToolBox.GetPNABmp(bmp, out isSimple);
+            //バックアップファイルを作成
+            if (isBackup && File.Exists(filename_pna))
+            {
+                FileInfo fi = new FileInfo(filename_pna);
+                fi.CopyTo(filename_pna + ".bak", true);//すでに存在している場合上書き
+            }
             //PNA簡易化フラグがTrueで、PNAに意味がなければ、PNA書き込みを行わない
             if (isSimplePNA)
             {
                 if (isSimple)
                 {
                     // If every alpha is 0 or 255 and simple mode is on, no .pna is written, and an
-                    // older .pna is removed (backed up first if asked) so a later load keys the
+                    // older .pna (backed up above if asked) is removed so a later load keys the
                     // top-left colour instead of applying it.
-                    if (isBackup && File.Exists(filename_pna))
-                    {
-                        File.Copy(filename_pna, filename_pna + ".bak", true);
-                    }
                     File.Delete(filename_pna);
                     bmp8.Dispose();
                     return;
                 }
-            }
-            //バックアップファイルを作成
-            if (isBackup && File.Exists(filename_pna))
-            {
-                FileInfo fi = new FileInfo(filename_pna);
-                fi.CopyTo(filename_pna + ".bak", true);//すでに存在している場合上書き
             }
             //8bitPNGファイルを保存
             bmp8.Save(filename_pna, ImageFormat.Png);
