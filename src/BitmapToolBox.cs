@@ -584,22 +584,19 @@ namespace Hutidori
                     // The number of the neighbour blended in next, so that a weight of 1 / count
                     // keeps around at the plain mean of the neighbours read so far.
                     int count = 1;
-                    // Here y2 walks columns around x and x2 walks rows around y, so the pointer
-                    // below is built as x2 * Stride + 4 * y2, and the destination pointers use y *
-                    // Stride + 4 * x.
-                    for (int y2 = x - 1; y2 <= x + 1; y2++)
+                    for (int x2 = x - 1; x2 <= x + 1; x2++)
                     {
-                        if (y2 < 0 || y2 >= width)
+                        if (x2 < 0 || x2 >= width)
                             continue;
-                        for (int x2 = y - 1; x2 <= y + 1; x2++)
+                        for (int y2 = y - 1; y2 <= y + 1; y2++)
                         {
-                            if (x2 < 0 || x2 >= height)
+                            if (y2 < 0 || y2 >= height)
                                 continue;
                             // The centre pixel itself is left out.
-                            if (y2 == x && x2 == y)
+                            if (x2 == x && y2 == y)
                                 continue;
 
-                            byte* srcp2 = (byte*)((long)srcp + x2 * srcBmpData.Stride + 4 * y2);
+                            byte* srcp2 = (byte*)((long)srcp + y2 * srcBmpData.Stride + 4 * x2);
 
                             //Get
                             byte srcB = *(srcp2 + 0);
@@ -867,41 +864,39 @@ namespace Hutidori
             // Results are written to a copy, so this pass only reads last pass's distances, which
             // keeps the growth to one ring per call.
             double[,] map2 = (double[,])map.Clone();
-            // y indexes the first dimension (width) and x the second, so map[y, x] here means
-            // column y, row x.
-            for (int y = 0; y < width; y++)
+            for (int x = 0; x < width; x++)
             {
-                for (int x = 0; x < height; x++)
+                for (int y = 0; y < height; y++)
                 {
                     // 9999 marks a pixel whose distance is not yet known. Each call grows the
                     // known region by one ring, so `time` calls reach about `time` pixels out.
-                    if (map[y, x] == 9999)//自分の数値が無限なら
+                    if (map[x, y] == 9999)//自分の数値が無限なら
                     {
-                        for (int x2 = y - 1; x2 < y + 2; x2++)//周りの値が1未満かチェック
+                        for (int x2 = x - 1; x2 < x + 2; x2++)//周りの値が1未満かチェック
                         {
                             if (x2 < 0 || x2 >= width)
                                 continue;
-                            for (int y2 = x - 1; y2 < x + 2; y2++)
+                            for (int y2 = y - 1; y2 < y + 2; y2++)
                             {
                                 if (y2 < 0 || y2 >= height)
                                     continue;
-                                if (x2 == y && y2 == x)
+                                if (x2 == x && y2 == y)
                                     continue;
                                 double val = 9999;
                                 // A diagonal step costs 1.5, a straight one 1.
-                                if (Math.Abs(x2 - y) == Math.Abs(y2 - x))//xかyか
+                                if (Math.Abs(x2 - x) == Math.Abs(y2 - y))//xかyか
                                 {
-                                    //よこ
+                                    //ななめ
                                     val = map[x2, y2] + 1.5;
                                 }
                                 else
                                 {
-                                    //たて
+                                    //たてよこ
                                     val = map[x2, y2] + 1;
                                 }
-                                if (map2[y, x] > val)
+                                if (map2[x, y] > val)
                                 {
-                                    map2[y, x] = val;
+                                    map2[x, y] = val;
                                 }
                             }
                         }
