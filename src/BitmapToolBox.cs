@@ -46,22 +46,22 @@ namespace Hutidori
                 return srcBmp;
             }
             //PNAファイルを読み込む
-            string filename2 = Path.Combine(Path.GetDirectoryName(filename),
-                                            Path.GetFileNameWithoutExtension(filename) + ".pna");
-            if (File.Exists(filename2))
+            string filename_pna = Path.Combine(Path.GetDirectoryName(filename),
+                                               Path.GetFileNameWithoutExtension(filename) + ".pna");
+            if (File.Exists(filename_pna))
             {
-                FileStream fs2 = new FileStream(filename2, FileMode.Open,
+                FileStream fs2 = new FileStream(filename_pna, FileMode.Open,
                                                 FileAccess.Read, FileShare.Read);
                 Bitmap pnaFileBmp = (Bitmap)Image.FromStream(fs2, false, true);
-                Bitmap bmp2 = BitmapToolBox.To32Bpp(pnaFileBmp);
+                Bitmap pnaBmp = BitmapToolBox.To32Bpp(pnaFileBmp);
                 pnaFileBmp.Dispose();
                 if (fs2 != null)
                 {
                     fs2.Close();
                 }
                 //αチャンネルを適応させる
-                ApplyPNA(srcBmp, bmp2);
-                bmp2.Dispose();
+                ApplyPNA(srcBmp, pnaBmp);
+                pnaBmp.Dispose();
             }
             else
             {
