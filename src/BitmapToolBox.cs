@@ -125,7 +125,7 @@ namespace Hutidori
             bmp24.Save(filename_png, ImageFormat.Png);
             bmp24.Dispose();
             //PNAファイル生成
-            bool isSimple = new bool();
+            bool isSimple;
             // Alpha is carried in a separate grey image, since the 24-bit PNG cannot hold it.
             Bitmap bmp8 = BitmapToolBox.GetPNABmp(bmp, out isSimple);
             //バックアップファイルを作成
@@ -182,9 +182,6 @@ namespace Hutidori
                                                        srcBmpData.Stride +
                                                        4 * x);
                     //Get
-                    byte srcB = *srcp2;
-                    byte srcG = *(srcp2 + 1);
-                    byte srcR = *(srcp2 + 2);
                     byte srcA = *(srcp2 + 3);
                     //αは追加しない
                     if (srcA == 0)
@@ -192,11 +189,11 @@ namespace Hutidori
                         *(srcp2 + 0) = backcolor.B;
                         *(srcp2 + 1) = backcolor.G;
                         *(srcp2 + 2) = backcolor.R;
-                        *(srcp2 + 3) = (byte)255;
+                        *(srcp2 + 3) = 255;
                     }
                     else
                     {
-                        *(srcp2 + 3) = (byte)255;
+                        *(srcp2 + 3) = 255;
                     }
                 }
             }
@@ -239,9 +236,6 @@ namespace Hutidori
                     byte* p = (byte*)((long)srcp + y * srcBmpData.Stride + 4 * x);
                     byte* q = (byte*)((long)dstp + y * dstBmpData.Stride + 4 * x);
                     //Get
-                    byte B = *(p + 0);
-                    byte G = *(p + 1);
-                    byte R = *(p + 2);
                     byte A = *(p + 3);
                     //αが0か255でない場合、簡易フラグを折る
                     if (A != 0 && A != 255) { isSimple = false; }
@@ -249,7 +243,7 @@ namespace Hutidori
                     *(q + 0) = A;
                     *(q + 1) = A;
                     *(q + 2) = A;
-                    *(q + 3) = (byte)255;
+                    *(q + 3) = 255;
                 }
             }
             //BitmapData解放
@@ -451,18 +445,15 @@ namespace Hutidori
                     //原画像のBitmapData
                     byte* srcp2 = (byte*)((long)srcp + y * srcBmpData.Stride + 4 * x);
                     //Get
-                    byte srcB = *(srcp2 + 0);
-                    byte srcG = *(srcp2 + 1);
-                    byte srcR = *(srcp2 + 2);
                     byte srcA = *(srcp2 + 3);
                     //αがしきい値未満のピクセルは透過に、それ以上のピクセルは不透過にする
                     if (alpha > srcA)
                     {
-                        *(srcp2 + 3) = (byte)(0);
+                        *(srcp2 + 3) = 0;
                     }
                     else
                     {
-                        *(srcp2 + 3) = (byte)(255);
+                        *(srcp2 + 3) = 255;
                     }
                 }
             }
@@ -932,9 +923,6 @@ namespace Hutidori
                     //ピクセルデータのポインタをずらす
                     byte* p2 = (byte*)((long)p + y * bmpData.Stride + 4 * x);
                     //Get
-                    byte B = *(p2 + 0);
-                    byte G = *(p2 + 1);
-                    byte R = *(p2 + 2);
                     byte A = *(p2 + 3);
                     //外部は初期値を無限に、内部は初期値を0に
                     if (A == 0)
