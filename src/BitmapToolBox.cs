@@ -30,7 +30,7 @@ namespace Hutidori
             //PNGファイルを読み込む
             FileStream fs = new FileStream(filename, FileMode.Open,
                                            FileAccess.Read, FileShare.Read);
-            // Passing false for the third argument skips image-data validation. The stream is
+            // Passing true for the third argument validates the image data. The stream is
             // closed only after To32Bpp has drawn the image into a new bitmap, because an image
             // loaded from a stream may need that stream until then.
             Bitmap fileBmp = (Bitmap)Image.FromStream(fs, false, true);
